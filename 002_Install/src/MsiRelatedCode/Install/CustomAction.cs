@@ -207,7 +207,8 @@ namespace Garbenia.Install
                 }
                 else
                 {
-                    p.WaitForExit(waitTimeMS);
+                    if (p.WaitForExit(waitTimeMS))
+                        p.WaitForExit(); // the output events may still be running
                 }
             }
             catch (Exception exp)

@@ -1,0 +1,169 @@
+// Stand-in for the EAC server SDK (Garbenia.EAC.RuleAction.Discovery): the controller bases that
+// keep a plug-in's devices in memory and in its persistent data, and answer the EAC's device queries.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+using Garbenia.EAC.WebSerializer;
+using HttpServer.MVC.Controllers;
+using log4net;
+
+namespace Garbenia.EAC.RuleAction.Discovery
+{
+    public abstract class ControllerBase<T> : RequestController
+    {
+        protected ControllerBase()
+        {
+        }
+
+        protected ControllerBase(T controller)
+        {
+        }
+
+        public virtual void BeginDiscoverDevice()
+        {
+        }
+
+        public virtual void EndDiscoverDevice()
+        {
+        }
+    }
+
+    public class DeviceContainer<TDevice>
+    {
+        private readonly List<TDevice> _devices = new List<TDevice>();
+
+        public List<TDevice> Devices
+        {
+            get { return _devices; }
+        }
+    }
+
+    /// <summary>
+    /// Names the file that holds a controller's persistent data
+    /// </summary>
+    public class Configuration
+    {
+        private readonly string _name;
+
+        public Configuration(RequestController controller, string name)
+        {
+            _name = name;
+        }
+
+        /// <summary>
+        /// The folder of the server's persistent data, set by the server at start
+        /// </summary>
+        public static string DataFolder { get; set; }
+
+        public string FileName
+        {
+            get { return Path.Combine(DataFolder ?? string.Empty, _name); }
+        }
+    }
+
+    public abstract class DevicesControllerBase<TController, TDevice> : RequestController
+        where TController : DevicesControllerBase<TController, TDevice>
+        where TDevice : DeviceInstance<TDevice>
+    {
+        protected readonly Serializer _serializer = new Serializer();
+
+        protected DevicesControllerBase()
+        {
+            DeviceContainer = new DeviceContainer<TDevice>();
+            LoginRetryDelay = 30;
+        }
+
+        /// <summary>
+        /// Copy ctor: the copy shares the devices and the configuration of the original
+        /// </summary>
+        protected DevicesControllerBase(TController controller)
+        {
+            Name = controller.Name;
+            CreateUIPath = controller.CreateUIPath;
+            DeviceConfiguration = controller.DeviceConfiguration;
+            DeviceContainer = controller.DeviceContainer;
+            LoginRetryDelay = controller.LoginRetryDelay;
+        }
+
+        public string Name { get; set; }
+        public string CreateUIPath { get; set; }
+        public Configuration DeviceConfiguration { get; set; }
+        public DeviceContainer<TDevice> DeviceContainer { get; private set; }
+
+        /// <summary>
+        /// Seconds to wait before the persistent data is asked for again
+        /// </summary>
+        public int LoginRetryDelay { get; set; }
+
+        protected ILog Logfile
+        {
+            get { return LogManager.GetLogger(GetType()); }
+        }
+
+        public virtual void BeginDiscoverDevices()
+        {
+        }
+
+        public virtual void EndDiscoverDevices()
+        {
+        }
+
+        protected T GetPersistentData<T>()
+        {
+            if (!File.Exists(DeviceConfiguration.FileName))
+                return default(T);
+
+            using (StreamReader reader = new StreamReader(DeviceConfiguration.FileName))
+            {
+                return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
+            }
+        }
+
+        protected void SetPersistentData(object data)
+        {
+            using (StreamWriter writer = new StreamWriter(DeviceConfiguration.FileName))
+            {
+                new XmlSerializer(data.GetType()).Serialize(writer, data);
+            }
+        }
+
+        protected TDevice GetDeviceFromId(string id)
+        {
+            return DeviceContainer.Devices.FirstOrDefault(d => id != null && d.Id == id);
+        }
+
+        /// <summary>
+        /// The configuration page of the device named by the query's deviceid, in Update mode
+        /// </summary>
+        protected string GetConfigurationPage<TContract>()
+            where TContract : CustomConfigurationBase<TContract, TDevice>, new()
+        {
+            string id = Request.QueryString["deviceid"];
+            TDevice device = GetDeviceFromId(id);
+            if (device == null)
+                return string.Format("Could not find device {0}", id);
+
+            TContract contract = new TContract();
+            contract.CopyFrom(device);
+            contract.Create = "0";
+            return contract.RenderPage();
+        }
+
+        protected string GetRadl()
+        {
+            throw new NotImplementedException();
+        }
+
+        protected string GetDevicesInstancesNames(System.Reflection.MethodBase method)
+        {
+            throw new NotImplementedException();
+        }
+
+        protected string GetDevicesInstancesConfiguration()
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,13 +1,17 @@
 // Stand-in for the EAC server SDK (Garbenia.EAC.RuleAction.Discovery): the controller bases that
-// keep a plug-in's devices in memory and in its persistent data, and answer the EAC's device queries.
+// keep a plug-in's devices in memory and in its persistent data, and answer the EAC's device queries and RADL.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using System.Xml.Serialization;
 using Garbenia.EAC.WebSerializer;
 using HttpServer.MVC.Controllers;
 using log4net;
+using Newtonsoft.Json;
 
 namespace Garbenia.EAC.RuleAction.Discovery
 {
@@ -151,19 +155,81 @@ namespace Garbenia.EAC.RuleAction.Discovery
             return contract.RenderPage();
         }
 
+        /// <summary>
+        /// The RADL of the controller: each [RadlMethod] with its verb and URI, and its arguments
+        /// </summary>
         protected string GetRadl()
         {
-            throw new NotImplementedException();
+            XElement radl = new XElement("radl", new XAttribute("name", Name));
+            foreach (MethodInfo method in GetType().GetMethods())
+            {
+                RadlMethodAttribute radlMethod = (RadlMethodAttribute)Attribute.GetCustomAttribute(method, typeof(RadlMethodAttribute));
+                if (radlMethod == null)
+                    continue;
+
+                // GetEventsRadl in namespace A.B is GET /A/B/Events/Radl
+                string[] words = Regex.Matches(method.Name, "[A-Z][a-z0-9]*").Cast<Match>().Select(m => m.Value).ToArray();
+                XElement element = new XElement("method",
+                    new XAttribute("id", radlMethod.Id),
+                    new XAttribute("verb", words[0].ToUpperInvariant()),
+                    new XAttribute("uri", "/" + GetType().Namespace.Replace('.', '/') + "/" + string.Join("/", words.Skip(1))),
+                    new XAttribute("description", radlMethod.Description));
+                foreach (RealizedArgumentAttribute argument in method.GetCustomAttributes(typeof(RealizedArgumentAttribute), false))
+                {
+                    if (argument.MethodId != radlMethod.Id)
+                        continue;
+
+                    XElement arg = new XElement("argument",
+                        new XAttribute("name", argument.Name),
+                        new XAttribute("displayName", argument.DisplayName),
+                        new XAttribute("required", argument.Required),
+                        new XAttribute("description", argument.Description));
+                    if (argument is UnrealizedArgumentAttribute)
+                        arg.Add(new XAttribute("values", ((UnrealizedArgumentAttribute)argument).ValuesUri));
+                    element.Add(arg);
+                }
+                radl.Add(element);
+            }
+            return radl.ToString();
         }
 
-        protected string GetDevicesInstancesNames(System.Reflection.MethodBase method)
+        // the query's page of items: start (default 0), pagesize (default 100)
+        private IEnumerable<T> Page<T>(IEnumerable<T> items)
         {
-            throw new NotImplementedException();
+            return items.Skip(int.Parse(Request.QueryString["start"] ?? "0")).Take(int.Parse(Request.QueryString["pagesize"] ?? "100"));
         }
 
+        /// <summary>
+        /// The ids and names of the devices in memory, paged, for the given RADL method
+        /// </summary>
+        protected string GetDevicesInstancesNames(MethodBase method)
+        {
+            return JsonConvert.SerializeObject(Page(DeviceContainer.Devices).Select(d => new { d.Id, d.Name }));
+        }
+
+        /// <summary>
+        /// The input and output names and ids of the device named by the query's deviceid, paged
+        /// </summary>
         protected string GetDevicesInstancesConfiguration()
         {
-            throw new NotImplementedException();
+            string id = Request.QueryString["deviceid"];
+            TDevice device = GetDeviceFromId(id);
+            if (device == null)
+                return string.Format("Could not find device {0}", id);
+
+            DeviceConfiguration configuration = device.DeviceConfiguration ?? new DeviceConfiguration();
+            return JsonConvert.SerializeObject(new
+            {
+                device.Id,
+                device.Name,
+                Inputs = Page(Items(configuration.Inputs)),
+                Outputs = Page(Items(configuration.Outputs))
+            });
+        }
+
+        private static IEnumerable<NameValuePair> Items(IOConfiguration io)
+        {
+            return (io == null || io.Items == null) ? Enumerable.Empty<NameValuePair>() : io.Items;
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using Valnebex.Net;
 using Xunit;
 
@@ -32,20 +33,13 @@ namespace Garbenia.Tests
             Directory.Delete(_data, true);
         }
 
-        private static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private EventsController Start()
         {
             EacServer server = new EacServer(typeof(Valnebex.Net.Valnebex).Assembly.Location, _data);
-            int port = FreePort();
-            server.Start(port);
+            TcpListener free = ValnebexServer();
+            string port = PortOf(free);
+            free.Stop();
+            server.Start(int.Parse(port));
             _servers.Add(server);
             _url = "http://127.0.0.1:" + port + "/Valnebex/Net/Events/";
             return server.Controllers.OfType<EventsController>().Single();
@@ -66,29 +60,49 @@ namespace Garbenia.Tests
         }
 
         // posts the form, then the progress page until the create thread is done
-        private string Save(string port, string id, string create)
+        private string Save(string port, string id, string create, string address = "127.0.0.1")
         {
-            string page = Send("POST", "Create", "IPAddress", "127.0.0.1", "Port", port, "Id", id, "Create", create);
+            string page = Send("POST", "Create", "IPAddress", address, "Port", port, "Id", id, "Create", create);
             for (int i = 0; i < 50 && page.Contains("Please wait"); i++)
             {
                 Thread.Sleep(100);
-                page = Send("POST", "Create/Progress", "PendingDeviceId", "127.0.0.1");
+                page = Send("POST", "Create/Progress", "PendingDeviceId", address);
             }
             return page;
+        }
+
+        private static TcpListener ValnebexServer()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            return listener;
+        }
+
+        private static string PortOf(TcpListener listener)
+        {
+            return ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
         }
 
         [Fact]
         public void StartLoadsThePluginAndItsSavedDevices()
         {
-            Start();
+            TcpListener valnebex = ValnebexServer();
+            EventsController events = Start();
             Save("9500", "", "1");
+            string id = events.DeviceContainer.Devices.Single().Id;
+            Save(PortOf(valnebex), id, "0");
             _servers[0].Stop();
 
-            EventsController events = Start();
+            events = Start();
             Assert.Equal(new[] { typeof(DiscoveryController), typeof(EventsController) }, _servers[1].Controllers.Select(c => c.GetType()));
             ServerInstance device = Assert.Single(events.DeviceContainer.Devices);
+            Assert.Equal(id, device.Id);
             Assert.Equal("Valnebex Server (127.0.0.1)", device.Name);
-            Assert.Equal(9500, device.Port);
+            Assert.Contains(id, Send("GET", "Instances/Names"));
+            Assert.Contains("name=\"Port\" value=\"" + PortOf(valnebex) + "\"", Send("GET", "Configuration/Page?deviceid=" + id));
+            Assert.StartsWith("{ success;", Send("PUT", "Item", "deviceId", id, "event", "Restarted"));
+            Assert.Contains("<Event>Restarted</Event>", ValnebexEventServer.Receive(valnebex));
+            valnebex.Stop();
         }
 
         [Fact]
@@ -148,6 +162,75 @@ namespace Garbenia.Tests
             Assert.Equal(id, device.Id);
             Assert.Equal(9600, device.Port);
             Assert.Contains("<Port>9600</Port>", File.ReadAllText(Path.Combine(_data, "Valnebex.Config.Xml")));
+        }
+
+        [Fact]
+        public void PutItemSendsTheBookmarkToTheServer()
+        {
+            TcpListener valnebex = ValnebexServer();
+            EventsController events = Start();
+            Save(PortOf(valnebex), "", "1");
+            string id = events.DeviceContainer.Devices.Single().Id;
+
+            string answer = Send("PUT", "Item", "deviceId", id, "event", "Door forced", "cardNumber", "12345",
+                "date", "2026-12-11 10:00", "person", "Ann Lee", "location", "Front Door");
+            string bookmark = "<Bookmark><Event>Door forced</Event><Person>Ann Lee</Person><CardNumber>12345</CardNumber>" +
+                "<Location>Front Door</Location><Date>2026-12-11 10:00</Date></Bookmark>";
+            Assert.Equal(bookmark, ValnebexEventServer.Receive(valnebex));
+            Assert.Equal("{ success; data=" + bookmark + "}", answer);
+
+            // a card number of one character is left out
+            Send("PUT", "Item", "deviceId", id, "event", "Door held", "cardNumber", "7");
+            Assert.Equal("<Bookmark><Event>Door held</Event><Person></Person><Location></Location><Date></Date></Bookmark>", ValnebexEventServer.Receive(valnebex));
+
+            Assert.Equal("Could not find Valnebex Server Id nope", Send("PUT", "Item", "deviceId", "nope", "event", "x"));
+            valnebex.Stop();
+            Assert.StartsWith("Socket Exception: ", Send("PUT", "Item", "deviceId", id, "event", "x"));
+        }
+
+        [Fact]
+        public void InstancesNamesListsTheDevicesPaged()
+        {
+            EventsController events = Start();
+            Save("9500", "", "1");
+            Save("9500", "", "1", "127.0.0.2");
+            List<ServerInstance> devices = events.DeviceContainer.Devices;
+
+            Assert.Equal(string.Format("[{{\"Id\":\"{0}\",\"Name\":\"Valnebex Server (127.0.0.1)\"}},{{\"Id\":\"{1}\",\"Name\":\"Valnebex Server (127.0.0.2)\"}}]",
+                devices[0].Id, devices[1].Id), Send("GET", "Instances/Names"));
+            Assert.Equal(string.Format("[{{\"Id\":\"{0}\",\"Name\":\"Valnebex Server (127.0.0.2)\"}}]", devices[1].Id),
+                Send("GET", "Instances/Names?start=1&pagesize=1"));
+        }
+
+        [Fact]
+        public void InstancesConfigurationListsTheDeviceInputsAndOutputs()
+        {
+            EventsController events = Start();
+            Save("9500", "", "1");
+            string id = events.DeviceContainer.Devices.Single().Id;
+
+            Assert.Equal("{\"Id\":\"" + id + "\",\"Name\":\"Valnebex Server (127.0.0.1)\",\"Inputs\":[{\"Name\":\"Bookmark XML\",\"Id\":0}],\"Outputs\":[]}",
+                Send("GET", "Instances/Configuration?deviceid=" + id));
+            Assert.Contains("\"Inputs\":[]", Send("GET", "Instances/Configuration?start=1&deviceid=" + id));
+            Assert.Equal("Could not find device nope", Send("GET", "Instances/Configuration?deviceid=nope"));
+        }
+
+        [Fact]
+        public void RadlDescribesTheAttributedMethods()
+        {
+            Start();
+            XElement radl = XElement.Parse(Send("GET", "Radl"));
+            Assert.Equal("Valnebex Event Server", (string)radl.Attribute("name"));
+            Assert.Equal(new[] { "0 GET /Valnebex/Net/Events/Instances/Names", "1 GET /Valnebex/Net/Events/Instances/Configuration", "5 PUT /Valnebex/Net/Events/Item" },
+                radl.Elements("method").Select(m => m.Attribute("id").Value + " " + m.Attribute("verb").Value + " " + m.Attribute("uri").Value).OrderBy(m => m));
+
+            XElement put = radl.Elements("method").Single(m => m.Attribute("id").Value == "5");
+            Assert.Equal("Send a Text Event to a Valnebex Event Server", put.Attribute("description").Value);
+            Assert.Equal(new[] { "cardNumber False", "date False", "deviceId True", "event True", "location False", "person False" },
+                put.Elements("argument").Select(a => a.Attribute("name").Value + " " + (bool)a.Attribute("required")).OrderBy(a => a));
+            XElement deviceId = put.Elements("argument").Single(a => a.Attribute("name").Value == "deviceId");
+            Assert.Equal("The Device ID, which represents the IP Address of the Valnebex Event Server", deviceId.Attribute("description").Value);
+            Assert.StartsWith("/devices/names/values?deviceId=", deviceId.Attribute("values").Value);
         }
     }
 }

@@ -200,7 +200,7 @@ namespace Garbenia.EAC.RuleAction.Discovery
         }
 
         /// <summary>
-        /// The ids and names of the devices in memory, paged, for the given RADL method
+        /// The ids and names of the devices in memory, paged (method: the plug-in method that asks)
         /// </summary>
         protected string GetDevicesInstancesNames(MethodBase method)
         {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using Garbenia.Install;
 using Microsoft.Deployment.WindowsInstaller;
+using Microsoft.Win32;
 using Xunit;
 
 // INTELLIMACCESS_HOME is process-wide
@@ -24,6 +25,7 @@ namespace Garbenia.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("INTELLIMACCESS_HOME", null);
+            Environment.SetEnvironmentVariable("ProgramFiles", null);
             Directory.Delete(_dir, true);
         }
 
@@ -56,6 +58,15 @@ namespace Garbenia.Tests
             Assert.Equal(@"dbhost\EAC", session["CA_SQLSERVER"]);
 
             WriteProperties("Data Source=dbhost;Initial Catalog=garbenia;Integrated Security=SSPI;");
+            MsiWrapper.SQLServerInstance(session);
+            Assert.Equal("dbhost", session["CA_SQLSERVER"]);
+
+            // no INTELLIMACCESS_HOME, nothing under ProgramFiles: the install directory is two folders above the service's exe
+            Environment.SetEnvironmentVariable("INTELLIMACCESS_HOME", null);
+            Environment.SetEnvironmentVariable("ProgramFiles", _dir);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(_dir, "registry"));
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"System\CurrentControlSet\Services\garbenia EAC Data Access"))
+                key.SetValue("ImagePath", "\"" + _dir + @"\Core\MsiRelatedServices\Garbenia.EntryAndDetection.DataAccess.exe""");
             MsiWrapper.SQLServerInstance(session);
             Assert.Equal("dbhost", session["CA_SQLSERVER"]);
         }

@@ -390,7 +390,7 @@ namespace Garbenia.Install
 
                     rv = Path.Combine(rv, strPieces[0]+"\\");
 
-                    for (int pieceNum = 1; pieceNum < strPieces.Length - 2; pieceNum++)
+                    for (int pieceNum = 1; pieceNum < strPieces.Length - 3; pieceNum++)
                     {
                         rv = Path.Combine(rv, strPieces[pieceNum]);
                     }

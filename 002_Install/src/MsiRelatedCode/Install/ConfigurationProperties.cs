@@ -203,8 +203,8 @@ namespace Garbenia.Install
                         throw new Exception();
 
                     return String.Format("Uid={0};Pwd={1}",
-                        (string)pieces[uid],
-                        (string)pieces[pwd]);
+                        pieces[uid],
+                        pieces[pwd]);
                 }
                 catch
                 {

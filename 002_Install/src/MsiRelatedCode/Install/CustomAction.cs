@@ -213,7 +213,7 @@ namespace Garbenia.Install
             }
             catch (Exception exp)
             {
-                results.Exception = (Exception)exp;
+                results.Exception = exp;
             }
 
             try

@@ -348,9 +348,6 @@ namespace Valnebex.Net
             CreatePendingContractContainer<ServerInstanceContract> container = o as CreatePendingContractContainer<ServerInstanceContract>;
             if (container == null) return;
 
-            // local var for shorter code
-            string deviceId = container.DeviceContract.IPAddress.ToDeviceId();
-
             try
             {
                 ServerInstance instance = null;
